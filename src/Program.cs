@@ -112,10 +112,10 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
     {
       string[] supportedLanguages = { "en-us", "zh-cn", "pt-br", "en-gb", "ja-jp", "ru-ru", "de-de", "fr-fr", "ko-kr", "it-it", "es-es", "zh-tw", "sv-se", "fi-fi", "tr-tr", "ar-sa", "nl-nl", "cs-cz", "pl-pl", "th-th" };
 
-      // The match uses the formatting culture rather than the UI culture, lowercased so that
+      // The match uses the UI (display language) culture, lowercased so that
       // "en-US" compares equal to "en-us". Culture names with a script or other suffix never
       // match.
-      string currentThreadUICulture = System.Globalization.CultureInfo.CurrentCulture.ToString().ToLower();
+      string currentThreadUICulture = System.Globalization.CultureInfo.CurrentUICulture.ToString().ToLower();
 
       // Check to see if the current culture is one of the supported languages:
       if (supportedLanguages.Contains(currentThreadUICulture)) {

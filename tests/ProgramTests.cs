@@ -53,7 +53,7 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview.Tests
 
       Environment.SetEnvironmentVariable("CSDVERSION", servicePack);
       Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", architecture);
-      Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+      Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
     }
 
     static void SetUpEligiblePc()
@@ -175,11 +175,12 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview.Tests
     }
 
     [Theory]
-    [InlineData("en-US", true)]
-    [InlineData("de-AT", false)]
-    public void LanguageEligibilityFollowsTheCurrentCulture(string culture, bool eligible)
+    [InlineData("en-US", "de-AT", true)]
+    [InlineData("de-AT", "en-US", false)]
+    public void LanguageEligibilityFollowsTheDisplayLanguageNotTheFormat(string displayCulture, string formatCulture, bool eligible)
     {
-      SetUpPc(null, culture: culture);
+      SetUpPc(null, culture: displayCulture);
+      Thread.CurrentThread.CurrentCulture = new CultureInfo(formatCulture);
 
       Assert.Equal(eligible, Call("DetermineLanguageEligibility"));
     }
