@@ -52,18 +52,18 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
 
         // The Windows 7 test runs first. A product name containing both strings takes the
         // service-pack path.
-        if (productName.ToString().Contains("Windows 7"))
+        if (productName.Contains("Windows 7"))
         {
           return GetServicePack();
         }
 
-        if (productName.ToString().Contains("Windows 8.1"))
+        if (productName.Contains("Windows 8.1"))
         {
           RegistryKey packageKey = null;
 
           try
           {
-            string environmentArchitecture = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+            string environmentArchitecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
             string buildPath;
 
             // An unset architecture variable falls back to the x86 package path. Every value other
@@ -115,7 +115,7 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
       // The match uses the UI (display language) culture, lowercased so that
       // "en-US" compares equal to "en-us". Culture names with a script or other suffix never
       // match.
-      string currentThreadUICulture = System.Globalization.CultureInfo.CurrentUICulture.ToString().ToLower();
+      string currentThreadUICulture = CultureInfo.CurrentUICulture.ToString().ToLower();
 
       // Check to see if the current culture is one of the supported languages:
       if (supportedLanguages.Contains(currentThreadUICulture)) {
@@ -189,7 +189,7 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
       {
         // Every failure ends up here, including registry access denied and missing registry
         // values. The program shows the message and exits without rethrowing.
-        MessageBox.Show(strCaughtExceptionMessageAllLanguages + e.Message.ToString(), strDialogTitleAllLanguages, MessageBoxButtons.OK);
+        MessageBox.Show(strCaughtExceptionMessageAllLanguages + e.Message, strDialogTitleAllLanguages, MessageBoxButtons.OK);
       }
       finally
       {
