@@ -64,20 +64,20 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
           try
           {
             string environmentArchitecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
-            string buildPath;
+            string packagePath;
 
             // An unset architecture variable falls back to the x86 package path. Every value other
             // than "x86" selects the amd64 path.
             if (string.IsNullOrEmpty(environmentArchitecture) || "x86" == environmentArchitecture)
             {
-              buildPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\Packages\\Package_for_KB2919355~31bf3856ad364e35~x86~~6.3.1.14";
+              packagePath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\Packages\\Package_for_KB2919355~31bf3856ad364e35~x86~~6.3.1.14";
             }
             else
             {
-              buildPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\Packages\\Package_for_KB2919355~31bf3856ad364e35~amd64~~6.3.1.14";
+              packagePath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\Packages\\Package_for_KB2919355~31bf3856ad364e35~amd64~~6.3.1.14";
             }
 
-            packageKey = Registry.LocalMachine.OpenSubKey(buildPath);
+            packageKey = Registry.LocalMachine.OpenSubKey(packagePath);
             if (null == packageKey)
             {
               return false;
@@ -134,7 +134,7 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
     {
       // Strings for dialogs, etc:
       string registryBuildOptInPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate\\WindowsTechnicalPreview";
-      string strWTPOptInFolder = "Signup";
+      string strWTPOptInValueName = "Signup";
       string strWTPOptInCodeValue = "924EADEB-2472-490D-9203-5D0A1FD5CC73";
       string strDialogTitleAllLanguages = "Prepare this PC";
       string strOSLanguageDeterminationFailedMessageAllLanguages = "We can't prepare this PC for Windows Technical Preview.\n\nMake sure it's using either Windows 7 SP1 or Windows 8.1 Update and a language supported in Windows Technical Preview.";
@@ -173,7 +173,7 @@ namespace Microsoft.WindowsUpdate.PrepareForWindowsTechnicalPreview
               optInKey = Registry.LocalMachine.CreateSubKey(registryBuildOptInPath);
 
               // Write the opt-in code (as a string):
-              optInKey.SetValue(strWTPOptInFolder, strWTPOptInCodeValue);
+              optInKey.SetValue(strWTPOptInValueName, strWTPOptInCodeValue);
 
               MessageBox.Show(strRegistryKeyWriteSucceededAllLanguages, strDialogTitleAllLanguages, MessageBoxButtons.OK);
             }
